@@ -292,7 +292,10 @@ namespace DBConnect
                         sMessageInternal = sMessageInternal + "Lese Datei: " + aFile + Environment.NewLine;
                         string buffer = File.ReadAllText(aFile ?? "");
 
-                        cmd.CommandText = "INSERT INTO";
+                        cmd.CommandText = "INSERT INTO report(name, content) values (@name, @content)";
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.AddWithValue("@name", Path.GetFileName(aFile));
+                        cmd.Parameters.AddWithValue("@content", buffer);
                         cmd.ExecuteScalar();
                     }
                 }
