@@ -91,7 +91,7 @@ namespace CustomActionsTests
             Assert.Equal("CREATE_DB", DBInit("fehlt_" + Guid.NewGuid().ToString("N"), Password, "1.10"));
             Assert.Equal("CREATE_DB", DBInit(withoutSchema, Password, "1.10"));
 
-            Execute(database, "INSERT INTO option (name, value) VALUES ('version.schema', @p0)", "1.9");
+            Scalar(database, "INSERT INTO option (name, value) VALUES ('version.schema', @p0)", "1.9");
             Assert.Equal("MIGRATE_DB", DBInit(database, Password, "1.10"));
             Assert.Equal("NO_CREATE_OR_MIGRATE_DB", DBInit(database, Password, "1.9"));
             Assert.Equal("NO_CREATE_OR_MIGRATE_DB", DBInit(database, Password, "1.8"));

@@ -68,18 +68,13 @@ namespace CustomActionsTests
         public static string CreateDatabase(bool withSchema = true)
         {
             string database = "test_" + Guid.NewGuid().ToString("N");
-            Execute("postgres", "CREATE DATABASE " + database);
+            Scalar("postgres", "CREATE DATABASE " + database);
             if (withSchema)
             {
-                Execute(database, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
-                Execute(database, "INSERT INTO \"user\" DEFAULT VALUES");
+                Scalar(database, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
+                Scalar(database, "INSERT INTO \"user\" DEFAULT VALUES");
             }
             return database;
-        }
-
-        public static void Execute(string database, string sql, params object[] values)
-        {
-            Scalar(database, sql, values);
         }
 
         public static object Scalar(string database, string sql, params object[] values)
