@@ -29,11 +29,11 @@ namespace ActionTextandProgressUpdates
         {
             try
             {
+                oOutput = new StringBuilder();
                 // Get the total number of "Lines" in the file
                 int totalStatements = File.ReadLines(sFile).Count();
 
                 string sCommand = "";
-                oOutput = new StringBuilder();
 
                 //reset the progress bar to use forward movement by /totalStatements amount
                 ResetProgressBar(oSession, totalStatements);
@@ -55,10 +55,9 @@ namespace ActionTextandProgressUpdates
                         if (sCommand.ToUpper().Contains("ECHO") && !sCommand.ToUpper().Contains("@"))
                         {                            
                             // Text starts five characters after the first "ECHO", which skips the
-                            // word and one separator. A line whose only "ECHO" sits at the very
-                            // end makes Substring throw, so the whole batch stops through the
-                            // outer catch.
-                            StatusMessage(oSession, sCommand.Substring(sCommand.ToUpper().IndexOf("ECHO") + 5));
+                            // word and one separator. A line that ends with "ECHO" gives an empty
+                            // status.
+                            StatusMessage(oSession, sCommand.Substring(Math.Min(sCommand.ToUpper().IndexOf("ECHO") + 5, sCommand.Length)));
                         }
 
                         // Increment one tick to show the system is doing work
@@ -87,9 +86,8 @@ namespace ActionTextandProgressUpdates
                 // final result, and then file output.
                 if (oOutput != null)
                 {
-                    // The null check covers a failure before the buffer exists for this call, such
-                    // as a missing file. If that happens on a later run, the buffer left over from
-                    // the earlier run is written again.
+                    // The buffer is reset before the file is read, so a missing file writes
+                    // nothing, not the output of an earlier run.
                     File.AppendAllText(Path.GetTempPath() + "\\install.txt", oOutput.ToString());
                 }
                 // Any exception ends the batch after showing a dialog. This blocks an unattended
@@ -114,9 +112,9 @@ namespace ActionTextandProgressUpdates
                 {
                     // A line that opens with a quote runs that quoted path directly instead of
                     // through cmd. The arguments start two characters after the closing quote,
-                    // which skips the quote and one space.
+                    // which skips the quote and one space; a line that ends with the quote has none.
                     fileName = sCommand.Substring(1, sCommand.IndexOf("\"",2) - 1);
-                    parameter = sCommand.Substring(sCommand.IndexOf("\"", 2) + 2);
+                    parameter = sCommand.Substring(Math.Min(sCommand.IndexOf("\"", 2) + 2, sCommand.Length));
                 }
 
                 // ProcessStartinfo lets us specify the location (filename) of the
@@ -138,6 +136,10 @@ namespace ActionTextandProgressUpdates
                 process.OutputDataReceived += new DataReceivedEventHandler(OutputDataReceived);
                 process.ErrorDataReceived += new DataReceivedEventHandler(ErrorDataReceived);
 
+                // loggin' shiz
+                oOutput.Append("===================================================================" + Environment.NewLine);
+                oOutput.Append(new StringBuilder().Append(DateTime.Now.ToString()).Append(": Command: ").Append(fileName).Append(" Params: ").Append(parameter).Append(Environment.NewLine).ToString());
+
                 //execute the process
                 process.Start();
 
@@ -145,18 +147,10 @@ namespace ActionTextandProgressUpdates
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 // Waiting here keeps the steps in order, so the next line never starts until this
-                // one has exited. The exit code is never read, so a command that fails still
-                // counts as Success.
+                // one has exited. A nonzero exit code counts as Failure, which stops the batch.
                 process.WaitForExit();
 
-                // loggin' shiz
-                oOutput.Append("===================================================================" + Environment.NewLine);
-                // The command header is appended after the output lines have already been
-                // collected, so in the log each header comes after the output it belongs to.
-                // DateTime.Today has no time part, so every entry shows midnight.
-                oOutput.Append(new StringBuilder().Append(DateTime.Today.ToString()).Append(": Command: ").Append(fileName).Append(" Params: ").Append(parameter).Append(Environment.NewLine).ToString());
-
-                return ActionResult.Success;
+                return process.ExitCode == 0 ? ActionResult.Success : ActionResult.Failure;
             }
             catch (Exception ex)
             {
@@ -168,8 +162,7 @@ namespace ActionTextandProgressUpdates
 
         /// <summary>
         /// The handler runs on a thread-pool thread and appends to the shared StringBuilder, which
-        /// is not thread-safe. Standard output and standard error can therefore interleave in the
-        /// log.
+        /// is not thread-safe, so both handlers append under a lock on it.
         /// </summary>
         private static void OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
@@ -177,8 +170,11 @@ namespace ActionTextandProgressUpdates
             if (!string.IsNullOrEmpty(e.Data))
             {
                 // Add the text to the collected output.
-                oOutput.Append(DateTime.Today.ToString() + ": Output: " + e.Data);
-                oOutput.Append(Environment.NewLine);
+                lock (oOutput)
+                {
+                    oOutput.Append(DateTime.Now.ToString() + ": Output: " + e.Data);
+                    oOutput.Append(Environment.NewLine);
+                }
             }
         }
 
@@ -188,8 +184,11 @@ namespace ActionTextandProgressUpdates
             if (!string.IsNullOrEmpty(e.Data))
             {
                 // Add the text to the collected output.
-                oOutput.Append(DateTime.Today.ToString() + ": Error: " + e.Data);
-                oOutput.Append(Environment.NewLine);
+                lock (oOutput)
+                {
+                    oOutput.Append(DateTime.Now.ToString() + ": Error: " + e.Data);
+                    oOutput.Append(Environment.NewLine);
+                }
             }
         }
 

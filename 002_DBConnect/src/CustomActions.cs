@@ -106,7 +106,7 @@ namespace DBConnect
         /// Compares the installed schema version from the option table with sNewVersion using
         /// System.Version, so "1.10" counts as newer than "1.9". Any failure after the connection
         /// opens sets None, including no option table, a malformed version string or a bad
-        /// sNewVersion. DBInit treats None as CREATE_DB.
+        /// sNewVersion, and so does a missing version.schema row. DBInit treats None as CREATE_DB.
         /// </summary>
         public static VersionCheck CheckVersion(string sConnection, string sDatabase, string sNewVersion, ref string sMessage, ref string sError)
         {
@@ -130,7 +130,7 @@ namespace DBConnect
                     {
                         NpgsqlDataReader reader = cmd.ExecuteReader();
                         // The query has "limit 1", so the loop runs at most once. If there is no
-                        // version.schema row, no flag is set at all.
+                        // version.schema row, only None is set after it.
                         while (reader.Read())
                         {
                             sCurrentVersion = reader.GetString(0);
@@ -155,6 +155,7 @@ namespace DBConnect
                                 vCheck.Equal = true;
                             }
                         }
+                        vCheck.None = sCurrentVersion == "";
                     }
                 }
                 catch (Exception)
@@ -515,8 +516,12 @@ namespace DBConnect
                         sDataDir = SelectFirstAsString(sConnection, sDatabase, "SELECT setting FROM pg_settings WHERE category = 'File Locations' and name = 'data_directory'", ref sErrorInternal);
                         // The server reports the path with forward slashes. For example,
                         // "C:/pg/data" becomes "C:\pg\data\", with exactly one trailing backslash.
+                        // No row, as for a user without the right to read it, stays "".
                         sDataDir = sDataDir.Replace("/", "\\");
-                        sDataDir = sDataDir.TrimEnd('\\') + "\\";
+                        if (sDataDir != "")
+                        {
+                            sDataDir = sDataDir.TrimEnd('\\') + "\\";
+                        }
                         sStatusInternal = "OK";
                     }
                 }
@@ -741,9 +746,8 @@ namespace DBConnect
             localKey = localKey.OpenSubKey(@"SOFTWARE\belritro GmbH\belritro");
             if (localKey != null)
             {
-                // If the key exists but has no Port value, GetValue returns null and ToString
-                // throws. This method has no catch for that.
-                aCurPort = localKey.GetValue("Port").ToString();
+                // If the key exists but has no Port value, the default stays.
+                aCurPort = localKey.GetValue("Port", sPort).ToString();
                 localKey.Close();
                 sPort = aCurPort;
             }

@@ -647,6 +647,7 @@ namespace SetAppDirShortPath
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
+                    return ActionResult.Failure;
                 }
 
                 return ActionResult.Success;

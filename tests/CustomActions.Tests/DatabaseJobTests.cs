@@ -10,11 +10,11 @@ namespace CustomActionsTests
 {
     public class DatabaseJobTests
     {
-        static string LicenceIni(string database, string port)
+        static string LicenceIni(string database, string port, string user = User)
         {
             string ini = Path.Combine(TempFolder(), "parameters.ini");
             File.WriteAllText(ini, "[parameters]\ndatabase_host = " + Host + "\ndatabase_name = " + database + "\ndatabase_port = " + port
-                + "\ndatabase_user = " + User + "\ndatabase_password = " + Password + "\n");
+                + "\ndatabase_user = " + user + "\ndatabase_password = " + Password + "\n");
             return ini;
         }
 
@@ -72,6 +72,13 @@ namespace CustomActionsTests
             Assert.Equal(1, AnsweringDialogs(DialogResult.Cancel, () => CustomActions.GetServerEnvironment(unreachable)));
             Assert.Equal("", unreachable["APPDATADIR"]);
             Assert.Equal("1", unreachable["PORT_PROP"]);
+
+            // A user without the right to read the data directory: the folder dialog too.
+            string role = "test_" + Guid.NewGuid().ToString("N");
+            Scalar("postgres", "CREATE ROLE " + role + " LOGIN PASSWORD '" + Password + "'");
+            Session withoutRight = SessionWith(LicenceIni("postgres", Port, role) + "|");
+            Assert.Equal(1, AnsweringDialogs(DialogResult.Cancel, () => CustomActions.GetServerEnvironment(withoutRight)));
+            Assert.Equal("", withoutRight["APPDATADIR"]);
         }
 
         static string DBInit(string database, string password, string newVersion)
@@ -90,6 +97,7 @@ namespace CustomActionsTests
             Assert.Equal("NO_CONNECTION", DBInit(database, "falsch", "1.10"));
             Assert.Equal("CREATE_DB", DBInit("fehlt_" + Guid.NewGuid().ToString("N"), Password, "1.10"));
             Assert.Equal("CREATE_DB", DBInit(withoutSchema, Password, "1.10"));
+            Assert.Equal("CREATE_DB", DBInit(database, Password, "1.10"));
 
             Scalar(database, "INSERT INTO option (name, value) VALUES ('version.schema', @p0)", "1.9");
             Assert.Equal("MIGRATE_DB", DBInit(database, Password, "1.10"));

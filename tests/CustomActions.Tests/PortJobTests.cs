@@ -37,12 +37,17 @@ namespace CustomActionsTests
             Hold(port).Stop();
         }
 
-        [Fact]
-        public void GetPortTakesThePortOfAnEarlierInstall()
+        /// <summary>
+        /// GetPort while the key of an earlier install is there, with the given Port value or none.
+        /// </summary>
+        static string GetPortWithKey(string port)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\belritro GmbH\belritro"))
             {
-                key.SetValue("Port", "8443");
+                if (port != null)
+                {
+                    key.SetValue("Port", port);
+                }
             }
             Session session = new Session();
             try
@@ -53,7 +58,14 @@ namespace CustomActionsTests
             {
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\belritro GmbH");
             }
-            Assert.Equal("8443", session["TCPPORT"]);
+            return session["TCPPORT"];
+        }
+
+        [Fact]
+        public void GetPortTakesThePortOfAnEarlierInstall()
+        {
+            Assert.Equal("8443", GetPortWithKey("8443"));
+            Assert.Equal("443", GetPortWithKey(null));
 
             Session withoutKey = new Session();
             CustomActions.GetPort(withoutKey);

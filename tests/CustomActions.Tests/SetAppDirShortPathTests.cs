@@ -51,6 +51,13 @@ namespace CustomActionsTests
             Assert.Equal("5432 " + doubled + "\\\\server\\\\php\\\\php " + doubled + "\\\\releases\\\\current\\\\bin\\\\console",
                 InstalledFile(install, "releases/2.1/app/config/parameters.ini"));
             Assert.Equal("keyFile: ~" + Environment.NewLine + "certFile: ~", InstalledFile(install, "releases/2.1/app/config/websocket.yml"));
+
+            // A file that another program holds open: a dialog, and the action fails.
+            using (File.Open(Path.Combine(install, "initdb.bat"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal(1, AnsweringDialogs(DialogResult.OK, () => result = CustomActions.SetAppDirShortPathHttpd(session)));
+            }
+            Assert.Equal(ActionResult.Failure, result);
         }
 
         static string FolderEmpty(string folder, DialogResult answer, int dialogs)
