@@ -138,7 +138,7 @@ namespace ActionTextandProgressUpdates
 
                 // loggin' shiz
                 oOutput.Append("===================================================================" + Environment.NewLine);
-                oOutput.Append(new StringBuilder().Append(DateTime.Now.ToString()).Append(": Command: ").Append(fileName).Append(" Params: ").Append(parameter).Append(Environment.NewLine).ToString());
+                oOutput.Append(DateTime.Now.ToString() + ": Command: " + fileName + " Params: " + parameter + Environment.NewLine);
 
                 //execute the process
                 process.Start();
@@ -240,7 +240,7 @@ namespace ActionTextandProgressUpdates
         }
         
         //progress bar (moves forward one notch, assuming you've reset the progress bar previously, each notch is one tick on the bar)
-        public static void IncrementProgressBar(Session session, int progressPercentage)
+        public static void IncrementProgressBar(Session session, int ticks)
         {
             try
             {
@@ -251,10 +251,9 @@ namespace ActionTextandProgressUpdates
                 // [2] is the total number of "actions/Attributes" to be processed
                 // [3] indicates whether the bar should go forward (+) or backward (-): 0 is forward.
                 Record record = new Record(3);
-                // Mode 2 moves the bar forward by field 2 ticks, so this parameter is a tick
-                // count, not a percentage.
+                // Mode 2 moves the bar forward by field 2 ticks.
                 record[1] = 2;          //indicates incrementing progress
-                record[2] = progressPercentage;     //increment 1 tick
+                record[2] = ticks;     //increment 1 tick
                 record[3] = 0;          //direction of "travel" 0 = forward
                 session.Message(InstallMessage.Progress, record);
 
