@@ -191,8 +191,7 @@ namespace DBConnect
 
                 try
                 {
-                    string stm = sSql;
-                    using (var cmd = new NpgsqlCommand(stm, conn))
+                    using (var cmd = new NpgsqlCommand(sSql, conn))
                     {
                         NpgsqlDataReader reader = cmd.ExecuteReader();
                         while (reader.Read())
@@ -291,7 +290,7 @@ namespace DBConnect
                     if (File.Exists(aFile))
                     {
                         sMessageInternal = sMessageInternal + "Lese Datei: " + aFile + Environment.NewLine;
-                        string buffer = File.ReadAllText(aFile ?? "");
+                        string buffer = File.ReadAllText(aFile);
 
                         cmd.CommandText = "INSERT INTO report(name, content) values (@name, @content)";
                         cmd.Parameters.Clear();
@@ -381,7 +380,7 @@ namespace DBConnect
                 if (File.Exists(sLicenceHash))
                 {
                     sMessageInternal = sMessageInternal + "Lese Datei: " + sLicenceHash + Environment.NewLine;
-                    sHash = File.ReadAllText(sLicenceHash ?? "");
+                    sHash = File.ReadAllText(sLicenceHash);
                 }
 
                 // Datenbank speichern
@@ -551,7 +550,7 @@ namespace DBConnect
 
                 if (sCheck == "Check")
                 {
-                    MessageBox.Show(@sMessageInternal + Environment.NewLine + Environment.NewLine + sErrorInternal + "Aktion: " + sStatusInternal + Environment.NewLine + " Parameter: " + sDataDir + Environment.NewLine + sHost + Environment.NewLine + sDatabase + Environment.NewLine + sUsername + Environment.NewLine + sPassword + Environment.NewLine + sPort + "Message: " + sMessageInternal);
+                    MessageBox.Show(sMessageInternal + Environment.NewLine + Environment.NewLine + sErrorInternal + "Aktion: " + sStatusInternal + Environment.NewLine + " Parameter: " + sDataDir + Environment.NewLine + sHost + Environment.NewLine + sDatabase + Environment.NewLine + sUsername + Environment.NewLine + sPassword + Environment.NewLine + sPort + "Message: " + sMessageInternal);
                 }
             }
             catch (Exception ex)
@@ -577,7 +576,7 @@ namespace DBConnect
             string sPassword = "";
             string sPort = "";
 
-            string sCredential = "";
+            string sCheck = "";
 
             string sNewVersion = "";
             string sMessageInternal = "";
@@ -588,8 +587,7 @@ namespace DBConnect
 
             try
             {
-                // Fields: host|database|user|password|port|new version|check. Field 7 is read into
-                // sCredential and acts only as the "Check" switch.
+                // Fields: host|database|user|password|port|new version|check.
                 sCustomActionData = session["CustomActionData"];
                 string[] aParams = sCustomActionData.Split('|');
                 int z = 1;
@@ -616,7 +614,7 @@ namespace DBConnect
                             sNewVersion = aParam;
                             break;
                         case 7: // Check
-                            sCredential = aParam;
+                            sCheck = aParam;
                             break;
                     }
                     z++;
@@ -664,9 +662,9 @@ namespace DBConnect
                 // line leaves DBCONNECT unset, because the empty catch swallows it.
                 session["DBCONNECT"] = sStatus;
 
-                if (sCredential == "Check")
+                if (sCheck == "Check")
                 {
-                    MessageBox.Show(@sMessageInternal + Environment.NewLine + Environment.NewLine + sErrorInternal + "Aktion: " + sStatus);
+                    MessageBox.Show(sMessageInternal + Environment.NewLine + Environment.NewLine + sErrorInternal + "Aktion: " + sStatus);
                 }
 
             }
@@ -726,7 +724,7 @@ namespace DBConnect
             string sPort = "";
             // The search starts at 443. The result is 443 if it is free, otherwise the next unused
             // port.
-            int mPort = GetAvailablePort(Int32.Parse("443"));
+            int mPort = GetAvailablePort(443);
             sPort = mPort.ToString();
 
             session["TCPPORT"] = sPort;
@@ -739,7 +737,6 @@ namespace DBConnect
             // 443 is the default when the registry key is missing.
             string sPort = "443";
 
-            string aCurPort = string.Empty;
             // Reads the 64-bit registry view, so a 32-bit installer process still sees the 64-bit
             // key.
             RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -747,9 +744,8 @@ namespace DBConnect
             if (localKey != null)
             {
                 // If the key exists but has no Port value, the default stays.
-                aCurPort = localKey.GetValue("Port", sPort).ToString();
+                sPort = localKey.GetValue("Port", sPort).ToString();
                 localKey.Close();
-                sPort = aCurPort;
             }
             session["TCPPORT"] = sPort;
             return ActionResult.Success;
