@@ -144,19 +144,18 @@ namespace SetAppDirShortPath
 
                     Umgebung_neu = AppDirUmgebung;
 
-                    int nRet;
 				    // This converts the install folder to its short form, so the paths written
 				    // into the configuration files contain no spaces. The buffer holds 255
-				    // characters. The return value is stored but never read.
-				    StringBuilder result1 = new StringBuilder(255);
-				    nRet = GetShortPathName(Umgebung_neu, result1, result1.Capacity);
-				    Umgebung_neu = result1.ToString();
+				    // characters.
+				    StringBuilder ShortPathAppDir = new StringBuilder(255);
+				    GetShortPathName(Umgebung_neu, ShortPathAppDir, ShortPathAppDir.Capacity);
+				    Umgebung_neu = ShortPathAppDir.ToString();
 
 				    // The APPDATA folder gets the same short-path treatment before it is written
 				    // into the batch files.
-				    StringBuilder result2 = new StringBuilder(255);
-				    nRet = GetShortPathName(APPDataD, result2, result2.Capacity);
-				    APPDataD = result2.ToString();
+				    StringBuilder ShortPathAppData = new StringBuilder(255);
+				    GetShortPathName(APPDataD, ShortPathAppData, ShortPathAppData.Capacity);
+				    APPDataD = ShortPathAppData.ToString();
 
                     // This keeps the backslash form of the short path for Windows-style files:
                     // php, redis, service configs and batch files.
@@ -699,12 +698,12 @@ namespace SetAppDirShortPath
                     // The German prompt asks whether the existing database should be used. "Yes"
                     // means reuse, which sets FOLDEREMPTY to "NO". "No" treats the folder as empty
                     // and sets it to "YES".
-                    DialogResult result1 = MessageBox.Show("Soll die vorhandene Datenbank verwendet werden?", "Datenbank vorhanden!", MessageBoxButtons.YesNo);
-                    if (result1 == DialogResult.Yes)
+                    DialogResult result = MessageBox.Show("Soll die vorhandene Datenbank verwendet werden?", "Datenbank vorhanden!", MessageBoxButtons.YesNo);
+                    if (result == DialogResult.Yes)
                     {
                         session["FOLDEREMPTY"] = "NO";
                     }
-                    else if (result1 == DialogResult.No)
+                    else if (result == DialogResult.No)
                     {
                         session["FOLDEREMPTY"] = "YES";
                     }
