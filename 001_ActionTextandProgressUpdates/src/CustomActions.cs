@@ -84,12 +84,9 @@ namespace ActionTextandProgressUpdates
             catch (Exception ex)
             {
                 // final result, and then file output.
-                if (oOutput != null)
-                {
-                    // The buffer is reset before the file is read, so a missing file writes
-                    // nothing, not the output of an earlier run.
-                    File.AppendAllText(Path.GetTempPath() + "\\install.txt", oOutput.ToString());
-                }
+                // The buffer is reset before the file is read, so a missing file writes
+                // nothing, not the output of an earlier run.
+                File.AppendAllText(Path.GetTempPath() + "\\install.txt", oOutput.ToString());
                 // Any exception ends the batch after showing a dialog. This blocks an unattended
                 // install until someone dismisses it.
                 MessageBox.Show(sFile + ": " + ex.ToString());
